@@ -35,14 +35,14 @@ public sealed partial class MainWindow : Window
         {
             // The name is left-aligned in a 26-character column so versions line up; failed rows
             // show no version or prefix.
-            string line = r.SelfTest
-                ? $"✓ {r.Name,-26} {r.Version}   (prefix {r.Prefix}, ABI {r.AbiVersion})"
-                : $"✗ {r.Name}          (ABI {r.AbiVersion})";
+            string line = r.SelftestPassed
+                ? $"✓ {r.Name,-26} {r.Version}   (prefix {r.Prefix}, ABI {r.Abi})"
+                : $"✗ {r.Name}          (ABI {r.Abi})";
             lines.Add(line);
         }
 
         // TrueForAll returns true for an empty list, so zero engines would still read OK.
-        bool allOk = rows.TrueForAll(r => r.SelfTest);
+        bool allOk = rows.TrueForAll(r => r.SelftestPassed);
         lines.Add(string.Empty);
         lines.Add($"overall: {(allOk ? "OK" : "FAIL")}  — same self-tests as the 0.1.0 CI fleet / i419-MS studio");
 
