@@ -14,9 +14,9 @@ namespace JalveTor.WinUI.Services;
 /// </summary>
 public sealed class MusicShellService : IDisposable
 {
-    private const string AuthBase = "https://auth.ixrevik.example";
-    private const string HubBase = "https://music.ixrevik.example";
-    private const string DistBase = "https://dist.ixrevik.example";
+    private static readonly string AuthBase = Environment.GetEnvironmentVariable("JALVETOR_AUTH_BASE") ?? "https://auth.ixrevik.example";
+    private static readonly string HubBase = Environment.GetEnvironmentVariable("JALVETOR_HUB_BASE") ?? "https://music.ixrevik.example";
+    private static readonly string DistBase = Environment.GetEnvironmentVariable("JALVETOR_DIST_BASE") ?? "https://dist.ixrevik.example";
 
     /// <summary>
     /// Cookies are sent as a hand-built header, so the handler's own cookie handling is off; with
