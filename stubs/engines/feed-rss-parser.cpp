@@ -117,18 +117,19 @@ std::string first_text(const pugi::xml_node& node, std::initializer_list<const c
     return "";
 }
 
-/// A track object, or null when the entry has no stream link.
-json make_track(const pugi::xml_node& entry, const std::string& stream, const std::string& artist,
-    const std::string& feedUrl)
+/// Adds the entry as a track, unless it has no stream link; without an artist of its own it takes
+/// the feed's.
+void add_track(json& tracks, const pugi::xml_node& entry, const std::string& stream, const std::string& artist,
+    const std::string& feedArtist, const std::string& feedUrl)
 {
-    if (stream.empty()) return nullptr;
+    if (stream.empty()) return;
     pugi::xml_node title = entry.child("title");
-    return {
+    tracks.push_back({
         {"title", title ? json(trimmed(title.child_value())) : json(nullptr)},
-        {"artist", artist},
+        {"artist", artist.empty() ? feedArtist : artist},
         {"streamURL", resolve(stream, feedUrl)},
         {"duration", parse_duration(trimmed(entry.child("itunes:duration").child_value()))},
-    };
+    });
 }
 
 std::string atom_author(const pugi::xml_node& node)
@@ -169,19 +170,14 @@ ENGINE_EXPORT char* smrss_parse_feed_json(const char* xml, size_t xmlLen, const 
         pugi::xml_node channel = root.child("channel");
         std::string feedArtist = first_text(channel, {"itunes:author", "author", "dc:creator"});
         for (pugi::xml_node item : channel.children("item")) {
-            std::string artist = first_text(item, {"itunes:author", "author", "dc:creator"});
-            json track = make_track(item, item.child("enclosure").attribute("url").value(),
-                artist.empty() ? feedArtist : artist, base);
-            if (!track.is_null()) tracks.push_back(track);
+            add_track(tracks, item, item.child("enclosure").attribute("url").value(),
+                first_text(item, {"itunes:author", "author", "dc:creator"}), feedArtist, base);
         }
     } else if (std::strcmp(root.name(), "feed") == 0) {
         std::string feedArtist = atom_author(root);
         for (pugi::xml_node entry : root.children("entry")) {
-            pugi::xml_node link = entry.find_child_by_attribute("link", "rel", "enclosure");
-            std::string artist = atom_author(entry);
-            json track = make_track(entry, link.attribute("href").value(),
-                artist.empty() ? feedArtist : artist, base);
-            if (!track.is_null()) tracks.push_back(track);
+            add_track(tracks, entry, entry.find_child_by_attribute("link", "rel", "enclosure").attribute("href").value(),
+                atom_author(entry), feedArtist, base);
         }
     } else {
         return nullptr;
