@@ -121,8 +121,11 @@ public sealed class MusicShellService : IDisposable
         }
 
         using var req = new HttpRequestMessage(HttpMethod.Get, feedUrl);
-        // The cookie is attached only when signed in, so anonymous feeds still load.
-        if (IsSignedIn && !string.IsNullOrEmpty(CookieHeader))
+        // The cookie is attached only when signed in, so anonymous feeds still load, and only for
+        // the dist server, so a feed on another host never sees the session.
+        if (IsSignedIn && !string.IsNullOrEmpty(CookieHeader) &&
+            Uri.Compare(req.RequestUri, new Uri(DistBase), UriComponents.SchemeAndServer, UriFormat.Unescaped,
+                StringComparison.OrdinalIgnoreCase) == 0)
         {
             req.Headers.TryAddWithoutValidation("Cookie", CookieHeader);
         }

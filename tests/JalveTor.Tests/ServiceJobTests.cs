@@ -96,6 +96,8 @@ public sealed class ServiceJobTests : IClassFixture<MusicServiceFixture>
         var library = await service.LoadUserLibraryAsync();
         Assert.Equal(new[] { "Blue Hour", "Night Drive" }, library.Select(t => t.Title));
         Assert.Equal(_fixture.BaseUrl + "/music/u-ann/tracks/blue-hour.mp3", library[0].StreamUrl);
+        // The session cookie goes to the dist server alone, so the same feed under another host name gets none.
+        Assert.Empty(await service.LoadFeedAsync(_fixture.BaseUrl.Replace("127.0.0.1", "localhost") + "/music/u-ann/all.rss"));
 
         // A failed sign-in leaves the earlier session as it was.
         await service.SignInAsync("bo@example.com", "wrong");
