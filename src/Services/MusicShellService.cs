@@ -57,7 +57,15 @@ public sealed class MusicShellService : IDisposable
         var url = reqDoc.RootElement.GetProperty("url").GetString()!;
         var body = reqDoc.RootElement.GetProperty("body").GetString()!;
 
-        using var resp = await _http.PostAsync(url, new StringContent(body, Encoding.UTF8, "application/json"));
+        using var resp = await TrySendAsync(new HttpRequestMessage(HttpMethod.Post, url)
+        {
+            Content = new StringContent(body, Encoding.UTF8, "application/json"),
+        });
+        if (resp is null)
+        {
+            return (false, "Sign in failed (no connection)");
+        }
+
         var respBody = await resp.Content.ReadAsStringAsync();
         // A non-zero result from the status validator counts as a failure.
         if (MusicCoreInterop.smcache_validate_http_status((int)resp.StatusCode) != 0)
@@ -130,8 +138,8 @@ public sealed class MusicShellService : IDisposable
             req.Headers.TryAddWithoutValidation("Cookie", CookieHeader);
         }
 
-        using var resp = await _http.SendAsync(req);
-        if (MusicCoreInterop.smcache_validate_http_status((int)resp.StatusCode) != 0)
+        using var resp = await TrySendAsync(req);
+        if (resp is null || MusicCoreInterop.smcache_validate_http_status((int)resp.StatusCode) != 0)
         {
             return tracks;
         }
@@ -198,8 +206,8 @@ public sealed class MusicShellService : IDisposable
         using var req = new HttpRequestMessage(HttpMethod.Get, url);
         // Sign-in was checked above, so the session cookie is always attached here.
         req.Headers.TryAddWithoutValidation("Cookie", CookieHeader);
-        using var resp = await _http.SendAsync(req);
-        if (MusicCoreInterop.smcache_validate_http_status((int)resp.StatusCode) != 0)
+        using var resp = await TrySendAsync(req);
+        if (resp is null || MusicCoreInterop.smcache_validate_http_status((int)resp.StatusCode) != 0)
         {
             return rows;
         }
@@ -247,8 +255,8 @@ public sealed class MusicShellService : IDisposable
 
         using var req = new HttpRequestMessage(HttpMethod.Get, url);
         req.Headers.TryAddWithoutValidation("Cookie", CookieHeader);
-        using var resp = await _http.SendAsync(req);
-        if (MusicCoreInterop.smcache_validate_http_status((int)resp.StatusCode) != 0)
+        using var resp = await TrySendAsync(req);
+        if (resp is null || MusicCoreInterop.smcache_validate_http_status((int)resp.StatusCode) != 0)
         {
             return rows;
         }
@@ -354,6 +362,22 @@ public sealed class MusicShellService : IDisposable
         }
 
         return NowPlayingLabel;
+    }
+
+    /// <summary>
+    /// Sends the request; an unreachable or timed-out host gives null, which callers treat as an
+    /// HTTP error.
+    /// </summary>
+    private async Task<HttpResponseMessage?> TrySendAsync(HttpRequestMessage req)
+    {
+        try
+        {
+            return await _http.SendAsync(req);
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        {
+            return null;
+        }
     }
 
     public void Dispose()

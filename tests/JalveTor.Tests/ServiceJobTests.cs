@@ -46,6 +46,7 @@ public sealed class ServiceJobTests : IClassFixture<MusicServiceFixture>
         Assert.Empty(await service.LoadFeedAsync("ftp://example.org/feed.rss"));
         Assert.Empty(await service.LoadFeedAsync("not a url"));
         Assert.Empty(await service.LoadFeedAsync(Feed("missing.rss")));
+        Assert.Empty(await service.LoadFeedAsync("http://127.0.0.1:1/feed.rss"));
         Assert.Empty(await service.LoadFeedAsync(_fixture.BaseUrl + "/music/u-ann/all.rss"));
     }
 
