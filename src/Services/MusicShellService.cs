@@ -109,10 +109,12 @@ public sealed class MusicShellService : IDisposable
     }
 
     /// <summary>
-    /// Clears only the session fields; the queue and player are left as they are.
+    /// Clears the session fields and empties the play queue, whose tracks the guest list no longer
+    /// shows; the player is left as it is.
     /// </summary>
     public void SignOut()
     {
+        MusicCoreInterop.smq_set_tracks_json(_queue, "[]", 0, 0);
         IsSignedIn = false;
         Email = "";
         UserId = "";
