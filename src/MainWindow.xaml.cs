@@ -62,6 +62,7 @@ namespace JalveTor.WinUI
                 // The rows keep the order of the service's tracks, so the row index is passed on
                 // as is.
                 NowPlayingText.Text = _svc.PlayTrackAtIndex(LibraryList.SelectedIndex);
+                PlayPauseBtn.Content = _svc.IsPaused ? "Resume" : "Pause";
             }
         }
 
@@ -99,11 +100,13 @@ namespace JalveTor.WinUI
         private void Prev_Click(object sender, RoutedEventArgs e)
         {
             NowPlayingText.Text = _svc.PreviousTrack();
+            PlayPauseBtn.Content = _svc.IsPaused ? "Resume" : "Pause";
         }
 
         private void Next_Click(object sender, RoutedEventArgs e)
         {
             NowPlayingText.Text = _svc.NextTrack();
+            PlayPauseBtn.Content = _svc.IsPaused ? "Resume" : "Pause";
         }
 
         private void PlayPause_Click(object sender, RoutedEventArgs e)
