@@ -1,6 +1,6 @@
-// Stand-in for the Windows media player (Windows.Media.Playback, Windows.Media.Core and the
-// namespace Windows.Storage), which only Windows has. It keeps the source and whether it plays;
-// it plays no sound. Compiled only where the build is not Windows.
+// Stand-in for the Windows media player (Windows.Media.Playback and Windows.Media.Core), which
+// only Windows has. It keeps the source and whether it plays; it plays no sound. Compiled only
+// where the build is not Windows.
 namespace Windows.Media.Core
 {
     /// <summary>
@@ -36,15 +36,5 @@ namespace Windows.Media.Playback
         public void Pause() => IsPlaying = false;
 
         public void Dispose() => IsPlaying = false;
-    }
-}
-
-namespace Windows.Storage
-{
-    /// <summary>
-    /// Holds the namespace, which MusicShellService imports and takes nothing from.
-    /// </summary>
-    internal static class StorageNamespace
-    {
     }
 }

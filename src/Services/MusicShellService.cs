@@ -4,7 +4,6 @@ using System.Text;
 using System.Text.Json;
 using Windows.Media.Core;
 using Windows.Media.Playback;
-using Windows.Storage;
 
 namespace JalveTor.WinUI.Services;
 
