@@ -18,8 +18,7 @@ namespace JalveTor.WinUI
 
             // Runs synchronously before the window is shown. Results go to FleetList on the
             // Account page.
-            var results = MusicCoreInterop.RunFleetSelfTest();
-            FleetList.ItemsSource = results
+            FleetList.ItemsSource = MusicCoreInterop.RunFleetSelfTest()
                 .Select(e => $"[{(e.SelftestPassed ? "PASS" : "FAIL")}] {e.Name} ({e.Prefix} v{e.Version}, ABI {e.Abi})")
                 .ToList();
 

@@ -185,7 +185,7 @@ public sealed class MusicShellService : IDisposable
             MusicCoreInterop.smrss_build_user_feed_url(DistBase + "/music", UserId, "all"),
             MusicCoreInterop.smrss_free);
         // Goes through the feed path, so loading the library also replaces the play queue.
-        return string.IsNullOrEmpty(url) ? new List<TrackItem>() : await LoadFeedAsync(url!);
+        return string.IsNullOrEmpty(url) ? new List<TrackItem>() : await LoadFeedAsync(url);
     }
 
     public async Task<List<CatalogueRow>> FetchExploreAsync()

@@ -35,10 +35,9 @@ public sealed partial class MainWindow : Window
         {
             // The name is left-aligned in a 26-character column so versions line up; failed rows
             // show no version or prefix.
-            string line = r.SelftestPassed
+            lines.Add(r.SelftestPassed
                 ? $"✓ {r.Name,-26} {r.Version}   (prefix {r.Prefix}, ABI {r.Abi})"
-                : $"✗ {r.Name}          (ABI {r.Abi})";
-            lines.Add(line);
+                : $"✗ {r.Name}          (ABI {r.Abi})");
         }
 
         // TrueForAll returns true for an empty list, so zero engines would still read OK.
