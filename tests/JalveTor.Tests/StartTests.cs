@@ -3,7 +3,7 @@ using JalveTor.WinUI.Interop;
 namespace JalveTor.Tests;
 
 /// <summary>
-/// Job 1, start: the engine fleet self-test that the Account page shows.
+/// Start: the engine fleet self-test that the Account page shows.
 /// </summary>
 public sealed class StartTests
 {

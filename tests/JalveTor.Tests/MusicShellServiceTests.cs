@@ -3,17 +3,17 @@ using JalveTor.WinUI.Services;
 namespace JalveTor.Tests;
 
 /// <summary>
-/// Jobs 2 to 9, through MusicShellService as MainWindow calls it, against the music service
-/// stand-in.
+/// Loading and playing feeds, sign-in, Explore, Search and sign-out, through MusicShellService as
+/// MainWindow calls it, against the music service stand-in.
 /// </summary>
-public sealed class ServiceJobTests : IClassFixture<MusicServiceFixture>
+public sealed class MusicShellServiceTests : IClassFixture<MusicServiceFixture>
 {
     private const string AnnEmail = "ann@example.com";
     private const string AnnPassword = "blue-note-59";
 
     private readonly MusicServiceFixture _fixture;
 
-    public ServiceJobTests(MusicServiceFixture fixture) => _fixture = fixture;
+    public MusicShellServiceTests(MusicServiceFixture fixture) => _fixture = fixture;
 
     private string Feed(string file) => _fixture.BaseUrl + "/feeds/" + file;
 
